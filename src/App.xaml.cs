@@ -382,11 +382,10 @@ public partial class App : Application
         {
             var analytics = new GameLauncher.Services.AnalyticsService(Api);
             _ = analytics.SendEventAsync(
-                type: "CRASH",
-                version: "1.9.10",
+                eventType: "CRASH",
+                launcherVersion: "1.9.10",
                 userId: Auth?.CurrentUser?.Id,
-                meta: null,
-                details: new System.Collections.Generic.Dictionary<string, object>
+                metadata: new System.Collections.Generic.Dictionary<string, object>
                 {
                     ["type"] = ex.GetType().Name,
                     ["message"] = ex.Message,
@@ -404,7 +403,7 @@ public partial class App : Application
         try
         {
             var analytics = new GameLauncher.Services.AnalyticsService(Api!);
-            await analytics.SendEventAsync(type: "LAUNCH", version: "1.9.10", userId: Auth.CurrentUser?.Id, meta: null, details: null);
+            await analytics.SendEventAsync(eventType: "LAUNCH", launcherVersion: "1.9.10", userId: Auth.CurrentUser?.Id, metadata: null);
         }
         catch
         {

@@ -17,7 +17,7 @@ namespace GameLauncher.Services
     /// </summary>
     public class ApiService
     {
-        private const string DEFAULT_BASE_URL = "https://launcher-api.example/api/v1/";
+        public const string DEFAULT_BASE_URL = "https://launcher-api.example/api/v1/";
 
         private readonly HttpClient _client;
         private string? _accessToken;

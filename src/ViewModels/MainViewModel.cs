@@ -1470,7 +1470,7 @@ public partial class MainViewModel : ObservableObject
             UpdateOperation(100, "Проверка и установка обновления...", "Установка", "-", "-", "MiveLio.exe");
             // Hash checking and installing happen inside the updater's apply step; any failure
             // lands in the catch below.
-            await autoUpdater.VerifyAndApplyUpdate(tempPath);
+            await autoUpdater.VerifyAndApplyUpdate(tempPath, LauncherUpdateInfo.FileHash);
         }
         catch (Exception ex)
         {

@@ -13,7 +13,6 @@ public partial class PlayTabViewModel : ObservableObject
     private readonly AuthService _auth;
     private readonly ClientService _client;
     private readonly JavaService _java;
-    private readonly UpdateService _updates;
     private readonly GameApiService _gameApi;
     private readonly LogService _log;
     private readonly LauncherSettings _settings;
@@ -39,7 +38,6 @@ public partial class PlayTabViewModel : ObservableObject
         AuthService auth,
         ClientService client,
         JavaService java,
-        UpdateService updates,
         GameApiService gameApi,
         LogService log,
         LauncherSettings settings)
@@ -47,7 +45,6 @@ public partial class PlayTabViewModel : ObservableObject
         _auth = auth;
         _client = client;
         _java = java;
-        _updates = updates;
         _gameApi = gameApi;
         _log = log;
         _settings = settings;
@@ -145,7 +142,7 @@ public partial class PlayTabViewModel : ObservableObject
 
         try
         {
-            var manifest = await _updates.GetClientManifestAsync();
+            var manifest = await _gameApi.GetManifestAsync();
             if (manifest != null && manifest.Files.Count > 0)
             {
                 await _client.SyncWithManifestAsync(
@@ -165,7 +162,7 @@ public partial class PlayTabViewModel : ObservableObject
             }
             else
             {
-                var latest = await _updates.GetLatestClientAsync();
+                var latest = await _gameApi.GetLatestVersionAsync();
                 if (latest?.FileUrl == null)
                     throw new Exception("Не удалось получить данные обновления");
 
@@ -399,7 +396,7 @@ public partial class PlayTabViewModel : ObservableObject
 
     private async Task CheckUpdateAsync()
     {
-        var update = await _updates.CheckClientUpdateAsync(_settings.ClientVersion);
+        var update = await _gameApi.CheckUpdateAsync(_settings.ClientVersion);
         if (update?.NeedsUpdate == true)
         {
             HasUpdate = true;
