@@ -54,9 +54,14 @@ namespace GameLauncher.Services
                 Reconnection = false,
                 ConnectionTimeout = TimeSpan.FromSeconds(10)
             });
-            string? error = null;
-            socket.OnError += (_, e) => error = e;
-            socket.OnConnected += (_, _) => ConnectionStatusChanged?.Invoke(this, true);
+            // ConnectAsync can return before the server has accepted or refused the handshake.
+            var answer = new TaskCompletionSource<string?>(TaskCreationOptions.RunContinuationsAsynchronously);
+            socket.OnError += (_, e) => answer.TrySetResult(e);
+            socket.OnConnected += (_, _) =>
+            {
+                answer.TrySetResult(null);
+                ConnectionStatusChanged?.Invoke(this, true);
+            };
             socket.OnDisconnected += (_, _) => ConnectionStatusChanged?.Invoke(this, false);
             socket.On("update:available", r => UpdateAvailable?.Invoke(this, Read<UpdateAvailableArgs>(r)));
             socket.On("server:status", r => ServerStatusChanged?.Invoke(this, Read<ServerStatusArgs>(r)));
@@ -64,8 +69,11 @@ namespace GameLauncher.Services
 
             _socket = socket;
             await socket.ConnectAsync();
-            if (!socket.Connected)
-                throw new Exception($"Не удалось подключиться к {url}: {error ?? "нет ответа"}");
+            var error = await Task.WhenAny(answer.Task, Task.Delay(TimeSpan.FromSeconds(10))) == answer.Task
+                ? answer.Task.Result
+                : "нет ответа";
+            if (error != null)
+                throw new Exception($"Не удалось подключиться к {url}: {error}");
         }
 
         public async Task DisconnectAsync()
