@@ -46,8 +46,6 @@ namespace GameLauncher.Services
         /// </summary>
         public async Task ConnectAsync(string url, string token)
         {
-            await DisconnectAsync();
-
             var socket = new SocketIO(url, new SocketIOOptions
             {
                 Auth = new { token },
