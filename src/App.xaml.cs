@@ -52,13 +52,12 @@ public partial class App : Application
         // Если есть ожидающее обновление - применяем его
         if (!string.IsNullOrEmpty(settings.PendingUpdatePath) && File.Exists(settings.PendingUpdatePath))
         {
-            await ApplyPendingUpdateAsync(settings.PendingUpdatePath);
+            await ApplyPendingUpdateAsync(settings.PendingUpdatePath, settings.PendingUpdateHash);
 
-            // Удаляем путь после обновления
+            // Удачное обновление завершает процесс; сюда доходим только после ошибки
             settings.PendingUpdatePath = string.Empty;
+            settings.PendingUpdateHash = string.Empty;
             settings.Save();
-
-            return;
         }
 
         var baseUrl = settings.ApiBaseUrl;
@@ -239,15 +238,16 @@ public partial class App : Application
     /// <summary>
     /// Применение отложенного обновления.
     /// </summary>
-    private static async Task ApplyPendingUpdateAsync(string updatePath)
+    private static async Task ApplyPendingUpdateAsync(string updatePath, string expectedHash)
     {
+        Window? progressWindow = null;
         try
         {
             var log = new GameLauncher.Services.LogService("https://launcher.example/api/v1");
             var autoUpdater = new AutoUpdater(Api!, log);
             
             // Показываем окно прогресса обновления
-            var progressWindow = new Window
+            progressWindow = new Window
             {
                 Title = "Применение обновления",
                 Width = 400,
@@ -299,10 +299,16 @@ public partial class App : Application
             autoUpdater.OnStatus += (msg) => progressWindow.Dispatcher.Invoke(() => statusText.Text = msg);
 
             // Применяем обновление
-            await autoUpdater.VerifyAndApplyUpdate(updatePath, null);
+            await autoUpdater.VerifyAndApplyUpdate(updatePath, expectedHash);
         }
         catch (Exception ex)
         {
+            // Окно прогресса может быть единственным открытым: при ShutdownMode.OnLastWindowClose
+            // его закрытие завершило бы приложение, а запуск должен продолжиться
+            var shutdownMode = Current.ShutdownMode;
+            Current.ShutdownMode = ShutdownMode.OnExplicitShutdown;
+            progressWindow?.Close();
+            Current.ShutdownMode = shutdownMode;
             MessageBox.Show($"Не удалось применить обновление:\n{ex.Message}\n\nЛаунчер запустится в текущей версии.",
                 "Ошибка обновления", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
@@ -312,6 +318,7 @@ public partial class App : Application
     {
         var mainWindow = new Views.MainWindow();
         mainWindow.DataContext = new MainViewModel(Auth!, Api!);
+        Current.MainWindow = mainWindow;
         mainWindow.Show();
     }
 

@@ -21,6 +21,7 @@ namespace GameLauncher.Models
         public string ApiBaseUrl { get; set; } = ApiService.DEFAULT_BASE_URL;
         public string WebSocketUrl { get; set; } = new Uri(ApiService.DEFAULT_BASE_URL).GetLeftPart(UriPartial.Authority);
         public string PendingUpdatePath { get; set; } = string.Empty;
+        public string PendingUpdateHash { get; set; } = string.Empty;
         public string ClientPath { get; set; } = DefaultClientDir;
         public int JavaMemoryMb { get; set; } = 1024;
         public string JavaPath { get; set; } = string.Empty;

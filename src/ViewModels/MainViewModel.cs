@@ -1605,6 +1605,7 @@ public partial class MainViewModel : ObservableObject
 
             // Saving pending update path in settings
             _settings.PendingUpdatePath = tempPath;
+            _settings.PendingUpdateHash = LauncherUpdateInfo.FileHash;
             _settings.Save();
 
             AddLog($"✅ Обновление {LauncherUpdateInfo.LatestVersion} скачано");
