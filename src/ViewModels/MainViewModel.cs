@@ -908,8 +908,11 @@ public partial class MainViewModel : ObservableObject
         
         // Перемещаем избранные наверх
         var ordered = Servers.OrderByDescending(s => s.IsFavorite).ThenBy(s => s.Name).ToList();
+        // Очистка списка сбрасывает выбор в ComboBox, поэтому возвращаем выбранный сервер
+        var selected = SelectedServer;
         Servers.Clear();
         foreach (var s in ordered) Servers.Add(s);
+        SelectedServer = selected;
         ApplyServerFilters();
     }
 
