@@ -1194,6 +1194,20 @@ public partial class MainViewModel : ObservableObject
         StatusMessage = "✅ Настройки сохранены";
         AddLog("✅ Настройки сохранены");
         ClientInstalled = _clientService.IsInstalled(ClientPath);
+
+        // Автозапуск вместе с Windows: значение в HKCU\...\Run
+        try
+        {
+            using var runKey = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run");
+            if (StartWithWindows)
+                runKey.SetValue("MiveLio", $"\"{Environment.ProcessPath}\"");
+            else
+                runKey.DeleteValue("MiveLio", false);
+        }
+        catch (Exception ex)
+        {
+            AddLog($"❌ Ошибка настройки автозапуска: {ex.Message}");
+        }
     }
 
     [RelayCommand]
