@@ -9,7 +9,7 @@ namespace GameLauncher.Services
     {
         public string Version { get; set; } = string.Empty;
         public int ChangedFilesCount { get; set; }
-        public long TotalSize { get; set; }
+        public double TotalSize { get; set; }
     }
 
     public class ServerStatusArgs : EventArgs

@@ -438,8 +438,6 @@ public partial class MainViewModel : ObservableObject
         {
             HasUpdate = true;
             UpdateVersion = e.Version;
-            // This is integer division when TotalSize is an integral type, so "F1" always shows
-            // ".0" and sizes below 1 MB print as 0.
             AddLog($"🔔 Доступно обновление клиента {e.Version} ({e.ChangedFilesCount} файлов, {e.TotalSize / 1024 / 1024:F1} MB)");
             StatusMessage = $"Доступно обновление {e.Version}";
         });
