@@ -30,10 +30,10 @@ let clientVersion = seed.clientVersion;
 let clientSnapshot = {};          // {path: sha256} of CLIENT_DIR for the current client version
 let launcherBuild = null;         // {version, mandatory, changelog, zip, fileHash}
 
-function addUser({ email, username, password, role = 'USER' }) {
+function addUser({ email, username, password, role = 'USER', level = 1, currentXP = 0, totalXP = 0, playTimeMinutes = 0, achievements = 0 }) {
   const user = {
     id: String(nextUserId++), email, username, password, role, avatarUrl: '',
-    level: 1, currentXP: 0, totalXP: 0, playTimeMinutes: 0, achievements: 0,
+    level, currentXP, totalXP, playTimeMinutes, achievements,
     activities: [], linked: [],
   };
   users.push(user);
