@@ -197,12 +197,13 @@ public partial class PlayTabViewModel : ObservableObject
         }
     }
 
+    private static string LocalSourcePath => Path.GetFullPath(Path.Combine(
+        AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "brarero", "client", "LavaServer"));
+
     [RelayCommand]
     private async Task InstallFromLocalAsync()
     {
-        var baseFolder = AppDomain.CurrentDomain.BaseDirectory;
-        var sourcePath = Path.Combine(baseFolder, "..", "..", "..", "..", "brarero", "client", "LavaServer");
-        sourcePath = Path.GetFullPath(sourcePath);
+        var sourcePath = LocalSourcePath;
 
         if (!Directory.Exists(sourcePath))
         {
@@ -358,6 +359,14 @@ public partial class PlayTabViewModel : ObservableObject
             if (result != System.Windows.MessageBoxResult.Yes)
             {
                 AddLog("Переустановка отменена пользователем");
+                return;
+            }
+
+            // Без папки-источника установка прервётся, поэтому старый клиент в этом случае не удаляется
+            if (!Directory.Exists(LocalSourcePath))
+            {
+                StatusMessage = "❌ Папка brarero/client/LavaServer не найдена";
+                AddLog($"❌ Переустановка отменена, путь не найден: {LocalSourcePath}");
                 return;
             }
 
