@@ -33,7 +33,7 @@ namespace GameLauncher.Services
             try
             {
                 _log.Info($"Проверка обновления лаунчера: текущая версия {currentVersion}, платформа {platform}");
-                var result = await _api.GetAsync<LauncherUpdateInfo>($"launcher/check-update?currentVersion={currentVersion}");
+                var result = await _api.GetAsync<LauncherUpdateInfo>($"launcher/check-update?currentVersion={currentVersion}&platform={platform}");
                 
                 if (result != null)
                 {
