@@ -322,9 +322,10 @@ public class ClientService
                                 lock (progressLock)
                                 {
                                     currentFile = file.Path;
-                                    // Any IProgress callback may run after the file is removed in
-                                    // the finally paths, which would re-add a stale entry.
-                                    activeDownloads[file.Path] = (Math.Max(0, file.Size), Math.Max(0, p.downloaded));
+                                    // An IProgress callback may run after the file is removed on
+                                    // completion or failure; it must not re-add a stale entry.
+                                    if (activeDownloads.ContainsKey(file.Path))
+                                        activeDownloads[file.Path] = (Math.Max(0, file.Size), Math.Max(0, p.downloaded));
                                 }
                                 ReportUi(file.Path, downloading: true);
                             }), token);
