@@ -33,10 +33,10 @@ namespace GameLauncher.ViewModels
 
             // Обновляем статус каждые 30 секунд
             _statusUpdateTimer = new System.Timers.Timer(30000);
-            // The handler is async void in effect: the timer does not wait for it, so a slow
-            // status pass can overlap the next tick, and it runs on a thread-pool thread, not the
-            // UI thread.
-            _statusUpdateTimer.Elapsed += async (s, e) => await UpdateServerStatusAsync();
+            // The timer does not wait for the pass, so a slow status pass can overlap the next
+            // tick. The tick fires on a thread-pool thread; the pass is handed to the UI thread,
+            // where LoadAsync changes the collection.
+            _statusUpdateTimer.Elapsed += (s, e) => System.Windows.Application.Current?.Dispatcher.InvokeAsync(UpdateServerStatusAsync);
             _statusUpdateTimer.Start();
         }
 
@@ -54,8 +54,8 @@ namespace GameLauncher.ViewModels
             try
             {
                 var servers = await _api.GetServersAsync();
-                // Clear and Add go on the current thread; the status timer enumerates the same
-                // collection from another thread.
+                // Clear and Add go on the UI thread; the status pass walks a copy of the list, so
+                // a refill between its requests does not break it.
                 Servers.Clear();
                 foreach (var s in servers) Servers.Add(s);
 
@@ -114,7 +114,7 @@ namespace GameLauncher.ViewModels
         {
             try
             {
-                foreach (var server in Servers)
+                foreach (var server in Servers.ToList())
                 {
                     try
                     {
