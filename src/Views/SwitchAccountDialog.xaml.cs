@@ -40,9 +40,11 @@ namespace GameLauncher.Views
                 };
                 button.Click += AccountButton_Click;
 
+                // The card itself is transparent: its colour is the button's background, which the
+                // hover trigger replaces.
                 var border = new System.Windows.Controls.Border
                 {
-                    Background = new SolidColorBrush(Color.FromRgb(49, 50, 68)),
+                    Background = System.Windows.Media.Brushes.Transparent,
                     CornerRadius = new CornerRadius(12),
                     Padding = new Thickness(16)
                 };
@@ -135,9 +137,8 @@ namespace GameLauncher.Views
                 template.Triggers.Add(hoverTrigger);
 
                 style.Setters.Add(new Setter(System.Windows.Controls.Control.TemplateProperty, template));
-                // A transparent default lets the card's own background show until the mouse is
-                // over the button.
-                style.Setters.Add(new Setter(System.Windows.Controls.Control.BackgroundProperty, System.Windows.Media.Brushes.Transparent));
+                // The card colour is the default, shown until the mouse is over the button.
+                style.Setters.Add(new Setter(System.Windows.Controls.Control.BackgroundProperty, new SolidColorBrush(Color.FromRgb(49, 50, 68))));
                 style.Setters.Add(new Setter(System.Windows.Controls.Control.BorderThicknessProperty, new Thickness(0)));
                 button.Style = style;
                 button.Content = border;
