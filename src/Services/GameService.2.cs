@@ -88,8 +88,9 @@ namespace GameLauncher.Services
                 CreateNoWindow = true
             };
 
-            // The previous process reference is overwritten, so Stop can only reach the most
-            // recently launched client.
+            // The previous process is released and its reference overwritten, so Stop can only
+            // reach the most recently launched client.
+            _gameProcess?.Dispose();
             _gameProcess = new Process { StartInfo = startInfo };
 
             // Output lines arrive on thread-pool threads, so OnLog handlers that touch the UI must
@@ -132,10 +133,13 @@ namespace GameLauncher.Services
 
         public void Stop()
         {
-            // When the process has already exited, the reference is kept rather than cleared.
+            // When the process has already exited, the reference is kept rather than cleared; the
+            // next launch releases it.
             if (_gameProcess != null && !_gameProcess.HasExited)
             {
-                // Kill also raises Exited, so OnGameStopped fires here too.
+                // Kill also raises Exited, so OnGameStopped fires here too; the handler added last
+                // then releases the process.
+                _gameProcess.Exited += (sender, _) => ((Process)sender!).Dispose();
                 _gameProcess.Kill();
                 _gameProcess = null;
             }
