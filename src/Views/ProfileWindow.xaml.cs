@@ -24,6 +24,10 @@ namespace GameLauncher.Views
         /// highlighting the next one.
         /// </summary>
         private System.Windows.Controls.Button? _activeTab;
+        /// <summary>
+        /// The auto-hide timer of the message shown last; a new message stops it.
+        /// </summary>
+        private System.Windows.Threading.DispatcherTimer? _statusTimer;
 
         public ProfileWindow()
         {
@@ -250,8 +254,8 @@ namespace GameLauncher.Views
         }
 
         /// <summary>
-        /// Green for success, pink for failure. Each call starts its own 5-second timer, so an
-        /// earlier timer can hide a newer message early.
+        /// Green for success, pink for failure. Each call stops the previous 5-second timer and
+        /// starts its own, so a newer message stays its full 5 seconds.
         /// </summary>
         private void ShowStatus(string message, bool isSuccess)
         {
@@ -264,7 +268,8 @@ namespace GameLauncher.Views
             StatusBorder.Visibility = Visibility.Visible;
             
             // Автоматически скрываем через 5 секунд
-            var timer = new System.Windows.Threading.DispatcherTimer
+            _statusTimer?.Stop();
+            var timer = _statusTimer = new System.Windows.Threading.DispatcherTimer
             {
                 Interval = TimeSpan.FromSeconds(5)
             };
