@@ -50,16 +50,16 @@ public class ClientService
         }
 
         // The jar may sit at the root or under bin; either location satisfies the check.
-        var jar = File.Exists(Path.Combine(clientPath, "minecraft.jar")) ||
+        var hasJar = File.Exists(Path.Combine(clientPath, "minecraft.jar")) ||
                   File.Exists(Path.Combine(clientPath, "bin", "minecraft.jar"));
-        if (!jar) missing.Add("minecraft.jar");
+        if (!hasJar) missing.Add("minecraft.jar");
 
         // Any one of these folders is enough to count the runtime as present.
-        var runtime = Directory.Exists(Path.Combine(clientPath, "bin")) ||
+        var hasRuntime = Directory.Exists(Path.Combine(clientPath, "bin")) ||
                       Directory.Exists(Path.Combine(clientPath, "natives")) ||
                       Directory.Exists(Path.Combine(clientPath, "lib")) ||
                       Directory.Exists(Path.Combine(clientPath, "libraries"));
-        if (!runtime) missing.Add("bin/natives/lib");
+        if (!hasRuntime) missing.Add("bin/natives/lib");
 
         return missing;
     }
@@ -119,9 +119,9 @@ public class ClientService
                 // Every attempt writes the same temp file name, so a retry overwrites the partial
                 // download from the previous attempt.
                 var zipPath = Path.Combine(Path.GetTempPath(), "valtator-client.zip");
-                await _api.DownloadFileAsync(downloadUrl, zipPath, new Progress<(double pct, long d, long t)>(x =>
+                await _api.DownloadFileAsync(downloadUrl, zipPath, new Progress<(double pct, long downloaded, long total)>(x =>
                 {
-                    var statusMsg = $"⬇️ {x.pct:F0}% ({FormatBytes(x.d)} / {FormatBytes(x.t)})" + attemptMsg;
+                    var statusMsg = $"⬇️ {x.pct:F0}% ({FormatBytes(x.downloaded)} / {FormatBytes(x.total)})" + attemptMsg;
                     OnStatus?.Invoke(statusMsg);
                     OnProgress?.Invoke(x.pct);
                     progress?.Report(x.pct);

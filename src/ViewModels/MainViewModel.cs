@@ -849,11 +849,11 @@ public partial class MainViewModel : ObservableObject
         {
             var machineName = Environment.MachineName;
             var userName = Environment.UserName;
-            var cpuId = Environment.ProcessorCount.ToString();
+            var cpuCount = Environment.ProcessorCount.ToString();
             var osId = Environment.OSVersion.Platform.ToString();
             
             // Создаём уникальный идентификатор
-            var combined = $"{machineName}|{userName}|{cpuId}|{osId}";
+            var combined = $"{machineName}|{userName}|{cpuCount}|{osId}";
             var bytes = System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(combined));
             return Convert.ToHexString(bytes)[..32]; // Первые 32 символа hex
         }
@@ -1702,10 +1702,10 @@ public partial class MainViewModel : ObservableObject
                 {
                     try
                     {
-                        var attrs = new FileInfo(path);
+                        var fileInfo = new FileInfo(path);
                         // Clearing the read-only flag first, otherwise File.Delete throws on
                         // read-only files.
-                        attrs.IsReadOnly = false;
+                        fileInfo.IsReadOnly = false;
                         File.Delete(path);
                         AddLog($"🗑️ Удален {path}");
                         deletedCount++;

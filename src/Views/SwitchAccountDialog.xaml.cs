@@ -123,14 +123,14 @@ namespace GameLauncher.Views
                 // Hover effect
                 var style = new Style(typeof(Button));
                 var template = new ControlTemplate(typeof(Button));
-                var triggerElement = new FrameworkElementFactory(typeof(System.Windows.Controls.Border));
-                triggerElement.SetValue(System.Windows.Controls.Border.BackgroundProperty, new TemplateBindingExtension(System.Windows.Controls.Control.BackgroundProperty));
+                var templateBorder = new FrameworkElementFactory(typeof(System.Windows.Controls.Border));
+                templateBorder.SetValue(System.Windows.Controls.Border.BackgroundProperty, new TemplateBindingExtension(System.Windows.Controls.Control.BackgroundProperty));
                 // Matches the corner radius of the inner card so the hover colour follows the
                 // rounded edge.
-                triggerElement.SetValue(System.Windows.Controls.Border.CornerRadiusProperty, new CornerRadius(12));
+                templateBorder.SetValue(System.Windows.Controls.Border.CornerRadiusProperty, new CornerRadius(12));
                 var contentPres = new FrameworkElementFactory(typeof(ContentPresenter));
-                triggerElement.AppendChild(contentPres);
-                template.VisualTree = triggerElement;
+                templateBorder.AppendChild(contentPres);
+                template.VisualTree = templateBorder;
 
                 var hoverTrigger = new Trigger { Property = System.Windows.UIElement.IsMouseOverProperty, Value = true };
                 hoverTrigger.Setters.Add(new Setter(System.Windows.Controls.Control.BackgroundProperty, new SolidColorBrush(Color.FromRgb(69, 71, 90))));
