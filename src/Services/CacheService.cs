@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Text.Json;
+using GameLauncher.Models;
 
 namespace GameLauncher.Services
 {
@@ -10,10 +11,7 @@ namespace GameLauncher.Services
     /// </summary>
     public class CacheService
     {
-        private static readonly string CacheDir = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-            "Valtator",
-            "cache");
+        private static readonly string CacheDir = Path.Combine(LauncherSettings.LauncherDir, "cache");
 
         public CacheService()
         {

@@ -25,8 +25,8 @@ namespace GameLauncher.Services
 
         public GameService()
         {
-            _gameDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Valtator");
-            _clientDir = Path.Combine(_gameDir, "client");
+            _gameDir = LauncherSettings.LauncherDir;
+            _clientDir = LauncherSettings.DefaultClientDir;
         }
 
         public GameService(string clientDir)
