@@ -94,8 +94,8 @@ public partial class App : Application
     {
         try
         {
-            var log = new GameLauncher.Services.LogService("https://launcher.example/api/v1");
-            var autoUpdater = new AutoUpdater(Api!, log);
+            var log = new LogService("https://launcher.example/api/v1");
+            var autoUpdater = new AutoUpdater(Api, log);
             var updateInfo = await autoUpdater.CheckForUpdateAsync("1.9.10", "WINDOWS");
 
             if (updateInfo?.NeedsUpdate == true)
@@ -116,7 +116,7 @@ public partial class App : Application
         }
     }
 
-    private static async Task ShowMandatoryUpdateDialogAsync(AutoUpdater updater, LauncherUpdateInfo updateInfo, GameLauncher.Services.LogService log)
+    private static async Task ShowMandatoryUpdateDialogAsync(AutoUpdater updater, LauncherUpdateInfo updateInfo, LogService log)
     {
         var dialog = new Window
         {
@@ -243,8 +243,8 @@ public partial class App : Application
         Window? progressWindow = null;
         try
         {
-            var log = new GameLauncher.Services.LogService("https://launcher.example/api/v1");
-            var autoUpdater = new AutoUpdater(Api!, log);
+            var log = new LogService("https://launcher.example/api/v1");
+            var autoUpdater = new AutoUpdater(Api, log);
             
             // Показываем окно прогресса обновления
             progressWindow = new Window
@@ -317,7 +317,7 @@ public partial class App : Application
     public static void ShowMainWindow()
     {
         var mainWindow = new Views.MainWindow();
-        mainWindow.DataContext = new MainViewModel(Auth!, Api!);
+        mainWindow.DataContext = new MainViewModel(Auth, Api);
         Current.MainWindow = mainWindow;
         mainWindow.Show();
     }
@@ -337,7 +337,7 @@ public partial class App : Application
         }
         catch (Exception ex)
         {
-            var log = new GameLauncher.Services.LogService("https://launcher.example/api/v1");
+            var log = new LogService("https://launcher.example/api/v1");
             log.Error("Ошибка автопроверки обновлений: " + ex.Message);
         }
     }
@@ -346,13 +346,13 @@ public partial class App : Application
     {
         var settings = LauncherSettings.Load();
         var loginWindow = new Views.LoginWindow();
-        loginWindow.DataContext = new LoginViewModel(Auth!, settings);
+        loginWindow.DataContext = new LoginViewModel(Auth, settings);
         loginWindow.Show();
     }
 
     private static void SetupCrashHandlers()
     {
-        var log = new GameLauncher.Services.LogService("https://launcher.example/api/v1");
+        var log = new LogService("https://launcher.example/api/v1");
 
         // WPF Dispatcher необработанные исключения
         Current.DispatcherUnhandledException += (sender, e) =>
@@ -374,7 +374,7 @@ public partial class App : Application
         };
 
         // Task необработанные исключения (async без await)
-        System.Threading.Tasks.TaskScheduler.UnobservedTaskException += (sender, e) =>
+        TaskScheduler.UnobservedTaskException += (sender, e) =>
         {
             log.Error($"[CRASH TASK] {e.Exception.GetType().Name}: {e.Exception.Message}");
             ReportCrash(e.Exception);
@@ -387,12 +387,12 @@ public partial class App : Application
         if (ex == null || Api == null) return;
         try
         {
-            var analytics = new GameLauncher.Services.AnalyticsService(Api);
+            var analytics = new AnalyticsService(Api);
             _ = analytics.SendEventAsync(
                 eventType: "CRASH",
                 launcherVersion: "1.9.10",
                 userId: Auth?.CurrentUser?.Id,
-                metadata: new System.Collections.Generic.Dictionary<string, object>
+                metadata: new Dictionary<string, object>
                 {
                     ["type"] = ex.GetType().Name,
                     ["message"] = ex.Message,
@@ -409,7 +409,7 @@ public partial class App : Application
     {
         try
         {
-            var analytics = new GameLauncher.Services.AnalyticsService(Api!);
+            var analytics = new AnalyticsService(Api);
             await analytics.SendEventAsync(eventType: "LAUNCH", launcherVersion: "1.9.10", userId: Auth.CurrentUser?.Id, metadata: null);
         }
         catch

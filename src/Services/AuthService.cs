@@ -82,7 +82,7 @@ namespace GameLauncher.Services
         {
             Directory.CreateDirectory(LauncherSettings.LauncherDir);
             var data = new { AccessToken = accessToken, RefreshToken = refreshToken };
-            File.WriteAllText(_tokenPath, System.Text.Json.JsonSerializer.Serialize(data));
+            File.WriteAllText(_tokenPath, JsonSerializer.Serialize(data));
         }
 
         private void LoadTokens()
@@ -91,7 +91,7 @@ namespace GameLauncher.Services
             try
             {
                 var json = File.ReadAllText(_tokenPath);
-                var data = System.Text.Json.JsonSerializer.Deserialize<TokenData>(json);
+                var data = JsonSerializer.Deserialize<TokenData>(json);
                 // The session is rebuilt from the access token alone. If UserFromJwt returns null
                 // (expired, unreadable, no sub), IsAuthenticated stays false.
                 if (data?.AccessToken != null)
@@ -136,7 +136,7 @@ namespace GameLauncher.Services
                 }
 
                 var json = Convert.FromBase64String(payload);
-                using var doc = System.Text.Json.JsonDocument.Parse(json);
+                using var doc = JsonDocument.Parse(json);
                 var root = doc.RootElement;
 
                 // exp is in Unix seconds. A token past its expiry restores no user.

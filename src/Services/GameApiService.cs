@@ -20,7 +20,7 @@ public class GameApiService
 
     public GameApiService(ApiService api) { _api = api; _cache = new CacheService(); }
 
-    public async Task<List<GameLauncher.Models.NewsItem>> GetNewsAsync()
+    public async Task<List<NewsItem>> GetNewsAsync()
     {
         // Any network or parse error is swallowed so the cache fallback runs.
         try
@@ -36,21 +36,21 @@ public class GameApiService
         }
         catch { }
 
-        var cached = _cache.Load<List<GameLauncher.Models.NewsItem>>("news");
+        var cached = _cache.Load<List<NewsItem>>("news");
         if (cached != null)
         {
             OnOfflineMode?.Invoke(true);
             return cached;
         }
         // With no cache either, an empty list is returned without raising an offline event.
-        return new List<GameLauncher.Models.NewsItem>();
+        return new List<NewsItem>();
     }
 
-    public async Task<List<GameLauncher.Models.GameServer>> GetServersAsync()
+    public async Task<List<GameServer>> GetServersAsync()
     {
         try
         {
-            var result = await _api.GetAsync<List<GameLauncher.Models.GameServer>>("servers");
+            var result = await _api.GetAsync<List<GameServer>>("servers");
             if (result != null)
             {
                 _cache.Save("servers", result);
@@ -60,13 +60,13 @@ public class GameApiService
         }
         catch { }
 
-        var cached = _cache.Load<List<GameLauncher.Models.GameServer>>("servers");
+        var cached = _cache.Load<List<GameServer>>("servers");
         if (cached != null)
         {
             OnOfflineMode?.Invoke(true);
             return cached;
         }
-        return new List<GameLauncher.Models.GameServer>();
+        return new List<GameServer>();
     }
 
     /// <summary>
@@ -77,9 +77,9 @@ public class GameApiService
     /// <summary>
     /// currentVersion is inserted into the query without escaping.
     /// </summary>
-    public async Task<GameLauncher.Models.UpdateInfo?> CheckUpdateAsync(string currentVersion) => await _api.GetAsync<GameLauncher.Models.UpdateInfo>($"updates/check?version={currentVersion}&platform=WINDOWS");
+    public async Task<UpdateInfo?> CheckUpdateAsync(string currentVersion) => await _api.GetAsync<UpdateInfo>($"updates/check?version={currentVersion}&platform=WINDOWS");
 
-    public async Task<GameLauncher.Models.UpdateInfo?> GetLatestVersionAsync() => await _api.GetAsync<GameLauncher.Models.UpdateInfo>("updates/latest?platform=WINDOWS");
+    public async Task<UpdateInfo?> GetLatestVersionAsync() => await _api.GetAsync<UpdateInfo>("updates/latest?platform=WINDOWS");
 
     public async Task<ClientInfo?> GetClientInfoAsync() => await _api.GetAsync<ClientInfo>("updates/client-info");
 
@@ -95,7 +95,7 @@ public class GameApiService
 
     private class NewsResponse
     {
-        public List<GameLauncher.Models.NewsItem> News { get; set; } = new();
+        public List<NewsItem> News { get; set; } = new();
         public int Total { get; set; }
     }
 }

@@ -296,7 +296,7 @@ public partial class MainViewModel : ObservableObject
     private static string ShortFileName(string? path)
     {
         if (string.IsNullOrWhiteSpace(path)) return "-";
-        var name = System.IO.Path.GetFileName(path);
+        var name = Path.GetFileName(path);
         return string.IsNullOrWhiteSpace(name) ? path : name;
     }
 
@@ -1614,7 +1614,7 @@ public partial class MainViewModel : ObservableObject
             if (!string.Equals(actualHash, LauncherUpdateInfo.FileHash, StringComparison.OrdinalIgnoreCase))
             {
                 AddLog("❌ Хеш обновления не совпадает, удаляем файл");
-                System.IO.File.Delete(tempPath);
+                File.Delete(tempPath);
                 return;
             }
 
@@ -1659,8 +1659,8 @@ public partial class MainViewModel : ObservableObject
             AddLog("🔄 Принудительный перезапуск игры...");
 
             // Принудительно завершаем все процессы Java
-            var javaProcesses = System.Diagnostics.Process.GetProcessesByName("java");
-            var javawProcesses = System.Diagnostics.Process.GetProcessesByName("javaw");
+            var javaProcesses = Process.GetProcessesByName("java");
+            var javawProcesses = Process.GetProcessesByName("javaw");
             var killedCount = 0;
 
             foreach (var proc in javaProcesses.Concat(javawProcesses))

@@ -34,27 +34,27 @@ namespace GameLauncher.Views
                 var button = new Button
                 {
                     Margin = new Thickness(0, 0, 0, 12),
-                    Cursor = System.Windows.Input.Cursors.Hand,
+                    Cursor = Cursors.Hand,
                     Tag = account,
-                    HorizontalContentAlignment = System.Windows.HorizontalAlignment.Left
+                    HorizontalContentAlignment = HorizontalAlignment.Left
                 };
                 button.Click += AccountButton_Click;
 
                 // The card itself is transparent: its colour is the button's background, which the
                 // hover trigger replaces.
-                var border = new System.Windows.Controls.Border
+                var border = new Border
                 {
-                    Background = System.Windows.Media.Brushes.Transparent,
+                    Background = Brushes.Transparent,
                     CornerRadius = new CornerRadius(12),
                     Padding = new Thickness(16)
                 };
 
-                var grid = new System.Windows.Controls.Grid();
+                var grid = new Grid();
                 grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
                 grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
 
                 // Avatar
-                var avatarBorder = new System.Windows.Controls.Border
+                var avatarBorder = new Border
                 {
                     Width = 48,
                     Height = 48,
@@ -72,15 +72,15 @@ namespace GameLauncher.Views
                     Foreground = new SolidColorBrush(Color.FromRgb(30, 30, 46)),
                     FontSize = 18,
                     FontWeight = FontWeights.Bold,
-                    HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
-                    VerticalAlignment = System.Windows.VerticalAlignment.Center
+                    HorizontalAlignment = HorizontalAlignment.Center,
+                    VerticalAlignment = VerticalAlignment.Center
                 };
                 avatarBorder.Child = avatarText;
 
                 // Info
                 var infoStack = new StackPanel
                 {
-                    VerticalAlignment = System.Windows.VerticalAlignment.Center
+                    VerticalAlignment = VerticalAlignment.Center
                 };
 
                 var nameText = new TextBlock
@@ -112,8 +112,8 @@ namespace GameLauncher.Views
                 infoStack.Children.Add(emailText);
                 infoStack.Children.Add(roleText);
 
-                System.Windows.Controls.Grid.SetColumn(avatarBorder, 0);
-                System.Windows.Controls.Grid.SetColumn(infoStack, 1);
+                Grid.SetColumn(avatarBorder, 0);
+                Grid.SetColumn(infoStack, 1);
 
                 grid.Children.Add(avatarBorder);
                 grid.Children.Add(infoStack);
@@ -123,23 +123,23 @@ namespace GameLauncher.Views
                 // Hover effect
                 var style = new Style(typeof(Button));
                 var template = new ControlTemplate(typeof(Button));
-                var templateBorder = new FrameworkElementFactory(typeof(System.Windows.Controls.Border));
-                templateBorder.SetValue(System.Windows.Controls.Border.BackgroundProperty, new TemplateBindingExtension(System.Windows.Controls.Control.BackgroundProperty));
+                var templateBorder = new FrameworkElementFactory(typeof(Border));
+                templateBorder.SetValue(Border.BackgroundProperty, new TemplateBindingExtension(Control.BackgroundProperty));
                 // Matches the corner radius of the inner card so the hover colour follows the
                 // rounded edge.
-                templateBorder.SetValue(System.Windows.Controls.Border.CornerRadiusProperty, new CornerRadius(12));
+                templateBorder.SetValue(Border.CornerRadiusProperty, new CornerRadius(12));
                 var contentPres = new FrameworkElementFactory(typeof(ContentPresenter));
                 templateBorder.AppendChild(contentPres);
                 template.VisualTree = templateBorder;
 
-                var hoverTrigger = new Trigger { Property = System.Windows.UIElement.IsMouseOverProperty, Value = true };
-                hoverTrigger.Setters.Add(new Setter(System.Windows.Controls.Control.BackgroundProperty, new SolidColorBrush(Color.FromRgb(69, 71, 90))));
+                var hoverTrigger = new Trigger { Property = UIElement.IsMouseOverProperty, Value = true };
+                hoverTrigger.Setters.Add(new Setter(Control.BackgroundProperty, new SolidColorBrush(Color.FromRgb(69, 71, 90))));
                 template.Triggers.Add(hoverTrigger);
 
-                style.Setters.Add(new Setter(System.Windows.Controls.Control.TemplateProperty, template));
+                style.Setters.Add(new Setter(Control.TemplateProperty, template));
                 // The card colour is the default, shown until the mouse is over the button.
-                style.Setters.Add(new Setter(System.Windows.Controls.Control.BackgroundProperty, new SolidColorBrush(Color.FromRgb(49, 50, 68))));
-                style.Setters.Add(new Setter(System.Windows.Controls.Control.BorderThicknessProperty, new Thickness(0)));
+                style.Setters.Add(new Setter(Control.BackgroundProperty, new SolidColorBrush(Color.FromRgb(49, 50, 68))));
+                style.Setters.Add(new Setter(Control.BorderThicknessProperty, new Thickness(0)));
                 button.Style = style;
                 button.Content = border;
 
@@ -192,9 +192,9 @@ namespace GameLauncher.Views
             };
         }
 
-        private void TitleBar_MouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        private void TitleBar_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            if (e.ChangedButton == System.Windows.Input.MouseButton.Left)
+            if (e.ChangedButton == MouseButton.Left)
             {
                 this.DragMove();
             }

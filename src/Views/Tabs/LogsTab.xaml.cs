@@ -23,15 +23,15 @@ namespace GameLauncher.Views.Tabs
                 {
                     // Clipboard access can fail while another process holds the clipboard, which
                     // is why it is wrapped in try/catch and reported to the user.
-                    System.Windows.Clipboard.SetText(vm.LogsText);
-                    System.Windows.MessageBox.Show("Логи скопированы в буфер обмена!", "Успешно", 
-                        System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
+                    Clipboard.SetText(vm.LogsText);
+                    MessageBox.Show("Логи скопированы в буфер обмена!", "Успешно", 
+                        MessageBoxButton.OK, MessageBoxImage.Information);
                 }
             }
             catch (Exception ex)
             {
-                System.Windows.MessageBox.Show($"Ошибка копирования: {ex.Message}", "Ошибка", 
-                    System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
+                MessageBox.Show($"Ошибка копирования: {ex.Message}", "Ошибка", 
+                    MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
     }
