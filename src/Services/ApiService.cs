@@ -30,10 +30,7 @@ namespace GameLauncher.Services
             Policy<HttpResponseMessage>
                 .Handle<HttpRequestException>()
                 .OrResult(r => (int)r.StatusCode >= 500)
-                .WaitAndRetryAsync(3, attempt => TimeSpan.FromSeconds(Math.Pow(2, attempt - 1)), // 1s, 2s, 4s
-                    onRetry: (outcome, delay, attempt, _) =>
-                    {
-                    });
+                .WaitAndRetryAsync(3, attempt => TimeSpan.FromSeconds(Math.Pow(2, attempt - 1))); // 1s, 2s, 4s
 
         public ApiService(string? baseUrl = null)
         {

@@ -86,8 +86,7 @@ namespace GameLauncher.Services
                     lastDownloaded = p.downloaded;
                     lastUpdate = now;
                     
-                    var status = $"⬇️ {p.percent:F0}% ({speedText})";
-                    OnStatus?.Invoke(status);
+                    OnStatus?.Invoke($"⬇️ {p.percent:F0}% ({speedText})");
                     OnProgress?.Invoke(p.percent);
                     progress?.Report((p.percent, speedText));
                 }

@@ -121,8 +121,7 @@ public class ClientService
                 var zipPath = Path.Combine(Path.GetTempPath(), "valtator-client.zip");
                 await _api.DownloadFileAsync(downloadUrl, zipPath, new Progress<(double pct, long downloaded, long total)>(x =>
                 {
-                    var statusMsg = $"⬇️ {x.pct:F0}% ({FormatBytes(x.downloaded)} / {FormatBytes(x.total)})" + attemptMsg;
-                    OnStatus?.Invoke(statusMsg);
+                    OnStatus?.Invoke($"⬇️ {x.pct:F0}% ({FormatBytes(x.downloaded)} / {FormatBytes(x.total)})" + attemptMsg);
                     OnProgress?.Invoke(x.pct);
                     progress?.Report(x.pct);
                 }), ct);

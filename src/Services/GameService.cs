@@ -126,7 +126,7 @@ namespace GameLauncher.Services
             catch (Exception ex)
             {
                 OnLog?.Invoke($"❌ Ошибка запуска: {ex.Message}");
-                OnLog?.Invoke($"❌ Детали: {ex.ToString()}");
+                OnLog?.Invoke($"❌ Детали: {ex}");
                 return false;
             }
         }

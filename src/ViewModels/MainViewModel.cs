@@ -402,9 +402,8 @@ public partial class MainViewModel : ObservableObject
                 return;
             }
 
-            var wsUrl = _settings.WebSocketUrl;
             AddLog($"🔌 Подключение к WebSocket...");
-            await _notificationClient.ConnectAsync(wsUrl, token);
+            await _notificationClient.ConnectAsync(_settings.WebSocketUrl, token);
         }
         catch (Exception ex)
         {

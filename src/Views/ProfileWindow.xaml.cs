@@ -79,8 +79,7 @@ namespace GameLauncher.Views
                     EmailInput.Text = _currentProfile.Email;
                     
                     // Генерация аватара из первых букв
-                    string initials = GetInitials(_currentProfile.Username);
-                    AvatarInitials.Text = initials;
+                    AvatarInitials.Text = GetInitials(_currentProfile.Username);
                     
                     // Установка роли
                     RoleText.Text = GetRoleText(_currentProfile.Role);
